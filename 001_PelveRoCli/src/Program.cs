@@ -93,8 +93,6 @@ class Program
             client.DefaultRequestHeaders.Add("User-Agent", $"PelveRo-CLI/{Version}");
         });
 
-        // Command services
-        services.AddTransient<MeldavanApiClient>();
     }
 
 

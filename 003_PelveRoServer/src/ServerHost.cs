@@ -147,6 +147,9 @@ public static class ServerHost
         var jwtConfig = builder.Configuration.GetSection("Jwt");
         var jwtIssuer = jwtConfig["Issuer"] ?? $"https://localhost:{port}";
         var jwtAudience = jwtConfig["Audience"] ?? $"https://localhost:{port}";
+        // TokenService signs with the same issuer and audience the bearer handler checks.
+        builder.Configuration["Jwt:Issuer"] = jwtIssuer;
+        builder.Configuration["Jwt:Audience"] = jwtAudience;
 
         // Configure signing key service with PelveRo.Core
         var signingKeyService = new SigningKeyService(builder.Configuration,

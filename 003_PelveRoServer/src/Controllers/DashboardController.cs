@@ -248,3 +248,18 @@ public class DashboardStats
     public int RecentAuthEvents { get; set; }
     public DateTime LastUpdated { get; set; }
 }
+
+/// <summary>
+/// One active tenant in GetTenantSummaries, with its user and application counts.
+/// </summary>
+public class TenantSummary
+{
+    public string TenantId { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Subdomain { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public int UserCount { get; set; }
+    public int ApplicationCount { get; set; }
+    public bool IsVerified { get; set; }
+    public DateTime CreatedAt { get; set; }
+}

@@ -39,3 +39,17 @@ public class LoginResponse
     public string? FirstName { get; set; }
     public string? LastName { get; set; }
 }
+
+/// <summary>
+/// Answer of the session check: the token's user and tenant as they are now stored.
+/// </summary>
+public class ValidateResponse
+{
+    public string UserId { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string? FirstName { get; set; }
+    public string? LastName { get; set; }
+    public string TenantId { get; set; } = string.Empty;
+    public string TenantName { get; set; } = string.Empty;
+    public bool IsValid { get; set; }
+}

@@ -72,7 +72,7 @@ public class UserService : IUserService
             FirstName = firstName ?? string.Empty,
             LastName = lastName ?? string.Empty,
             IsActive = true,
-            EmailConfirmed = false,
+            EmailVerified = false,
             CreatedAt = DateTime.UtcNow,
             UpdatedAt = DateTime.UtcNow
         };
@@ -98,7 +98,7 @@ public class UserService : IUserService
                 throw new InvalidOperationException("A user with this email already exists for this tenant");
             }
             user.Email = email;
-            user.EmailConfirmed = false;
+            user.EmailVerified = false;
         }
 
         // Null means leave the field as it is, while an empty string does overwrite; for example,
@@ -204,7 +204,7 @@ public class UserService : IUserService
 
         var user = await GetUserByIdAsync(userId) ?? throw new InvalidOperationException("User not found");
 
-        user.EmailConfirmed = true;
+        user.EmailVerified = true;
         user.UpdatedAt = DateTime.UtcNow;
         await _connection.UpdateAsync(user);
     }

@@ -13,6 +13,7 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 
 namespace PelveRo.Server.Areas.Dashboard.Pages;
 
+[Microsoft.AspNetCore.Authorization.Authorize(Policy = "DashboardAccess")]
 public class TenantsModel : PageModel
 {
     private readonly ITenantService _tenantService;
