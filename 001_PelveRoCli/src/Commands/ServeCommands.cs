@@ -20,7 +20,7 @@ public static class ServeCommands
     /// it, so stop then reaches only the latest one.
     /// </summary>
     private static readonly string PidFilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "PelveRo", "server.pid");
 
     public static Command CreateServeCommand()
