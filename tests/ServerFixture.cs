@@ -50,19 +50,26 @@ public sealed class ServerFixture : IAsyncLifetime
         Subdomain = await Scalar<string>("SELECT \"Subdomain\" FROM \"Tenants\"");
 
         _server = ServerHost.RunAsync([], Port, Database, _stop.Token);
+        await WaitFor(BaseUrl + "/health");
+    }
+
+    /// <summary>
+    /// Waits until the URL answers (any status) and answers that response; throws when it never does.
+    /// </summary>
+    public async Task<HttpResponseMessage> WaitFor(string url, int seconds = 30)
+    {
         using var http = Client();
-        for (var i = 0; i < 100; i++)
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(200))
         {
             try
             {
-                if ((await http.GetAsync("/health")).IsSuccessStatusCode) return;
+                return await http.GetAsync(url);
             }
             catch (HttpRequestException)
             {
             }
-            await Task.Delay(200);
         }
-        throw new TimeoutException("server did not start");
+        throw new TimeoutException($"{url} did not answer");
     }
 
     public async Task DisposeAsync()
@@ -123,6 +130,49 @@ public sealed class ServerFixture : IAsyncLifetime
         return await output + await error;
     }
 
+    /// <summary>
+    /// A fresh HOME for the CLI; it shares the machine's .dotnet folder, where the developer
+    /// certificate that a server started by the CLI listens with is kept.
+    /// </summary>
+    public string NewHome()
+    {
+        var home = Directory.CreateTempSubdirectory("pelvero-home").FullName;
+        Directory.CreateSymbolicLink(Path.Combine(home, ".dotnet"), Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".dotnet"));
+        return home;
+    }
+
+    /// <summary>
+    /// Runs `pelvero` in a terminal (through `script`), as its prompts need one: each answer is
+    /// typed once its prompt has shown. Answers what it printed, without colours.
+    /// </summary>
+    public async Task<string> Tty(string home, string[] args, params (string prompt, string answer)[] answers)
+    {
+        var cli = CliStart(home, args);
+        var start = new ProcessStartInfo("script") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+        foreach (var (name, value) in cli.Environment) start.Environment[name] = value;
+        start.ArgumentList.Add("-qfec");
+        start.ArgumentList.Add(string.Join(' ', new[] { cli.FileName }.Concat(cli.ArgumentList).Select(arg => $"'{arg}'")));
+        start.ArgumentList.Add("/dev/null");
+        using var process = Process.Start(start)!;
+        var output = new System.Text.StringBuilder();
+        var reading = Task.Run(async () =>
+        {
+            var buffer = new char[1024];
+            int read;
+            while ((read = await process.StandardOutput.ReadAsync(buffer)) > 0)
+                lock (output) output.Append(buffer, 0, read);
+        });
+        string Text() { lock (output) return Regex.Replace(output.ToString(), @"\x1b\[[0-9;?]*[A-Za-z]", ""); }
+        foreach (var (prompt, answer) in answers)
+        {
+            for (var i = 0; i < 300 && !Text().Contains(prompt); i++) await Task.Delay(100);
+            await process.StandardInput.WriteAsync(answer + "\r");
+        }
+        if (!process.WaitForExit(60_000)) process.Kill(true);
+        await reading;
+        return Text();
+    }
+
     public ProcessStartInfo CliStart(string home, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet")
@@ -130,11 +180,13 @@ public sealed class ServerFixture : IAsyncLifetime
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             RedirectStandardInput = true,
-            UseShellExecute = false
+            UseShellExecute = false,
+            WorkingDirectory = home
         };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "pelvero.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         var realHome = Environment.GetEnvironmentVariable("HOME") ?? "";
+        Directory.CreateDirectory(home);
         start.Environment["SSL_CERT_DIR"] = $"{realHome}/.aspnet/dev-certs/trust:/usr/lib/ssl/certs:/etc/ssl/certs";
         start.Environment["HOME"] = home;
         start.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");

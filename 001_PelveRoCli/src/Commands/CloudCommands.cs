@@ -482,7 +482,7 @@ public static class CloudCommands
         var config = configService.GetConfig();
         ConsoleUI.DisplayKeyValue(
             ("Cloud API URL", config.CloudApiUrl),
-            ("API Key", config.CloudApiKey ?? "(not set)"),
+            ("API Key", Spectre.Console.Markup.Escape(config.CloudApiKey ?? "(not set)")),
             ("Developer Email", config.CloudDeveloperEmail ?? "(not set)"),
             ("Active Tenant ID", config.ActiveTenantId ?? "(not set)"),
             ("Active Tenant Subdomain", config.ActiveTenantSubdomain ?? "(not set)"));
