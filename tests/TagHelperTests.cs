@@ -1,0 +1,69 @@
+/*
+ * The tag helpers as the example app renders them, then the rules they rest on, run directly.
+ */
+using System.Diagnostics;
+using Lorvivio.UI.Components;
+using Microsoft.AspNetCore.Razor.TagHelpers;
+
+namespace PelveRo.Tests;
+
+[Collection("server")]
+public class TagHelperTests(ServerFixture server)
+{
+    [Fact]
+    public async Task Example_page_renders_each_component_from_its_data()
+    {
+        var port = ServerFixture.FreePort();
+        var project = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../examples/Lorvivio.UI.Example"));
+        using var example = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(project, "bin/Debug/net10.0/Lorvivio.UI.Example.dll"), "--urls", $"http://localhost:{port}"])
+            { WorkingDirectory = project, RedirectStandardOutput = true })!;
+        try
+        {
+            var page = System.Net.WebUtility.HtmlDecode(await (await server.WaitFor($"http://localhost:{port}/")).Content.ReadAsStringAsync());
+            Assert.Contains("""rawData: [{"month":"Jan","visits":120},{"month":"Feb","visits":200}""", page);
+            Assert.Contains("Profile photo</label>", page);
+            Assert.Contains("name=\"Avatar\"", page);
+            Assert.Contains("Reach Ana at ana@example.test.", page);
+            Assert.Contains("/images/hills.svg", page);
+            Assert.Contains("totalImages: 3", page);
+            Assert.Contains("apiUrl: '/api/employees'", page);
+            Assert.Contains("{key: 'salary', label: 'Salary'", page);
+            Assert.Contains("Nobody has left yet", page);
+
+            using var http = new HttpClient();
+            var rows = await http.GetStringAsync($"http://localhost:{port}/api/employees?page=1&pageSize=2&sortColumn=salary&sortDirection=desc");
+            Assert.StartsWith("""{"data":[{"id":3,"name":"Chen Wei""", rows);
+            Assert.EndsWith("\"total\":4}", rows);
+            Assert.Equal("""{"data":[],"total":0}""", await http.GetStringAsync($"http://localhost:{port}/api/former-employees"));
+        }
+        finally
+        {
+            example.Kill(true);
+        }
+    }
+
+    private static (TagHelperContext, TagHelperOutput) Element(string tag, Dictionary<object, object>? items = null) =>
+        (new TagHelperContext(tag, [], items ?? [], "id"),
+         new TagHelperOutput(tag, [], (_, _) => Task.FromResult<TagHelperContent>(new DefaultTagHelperContent())));
+
+    [Fact]
+    public async Task Data_wins_over_items_and_a_column_outside_a_grid_is_refused()
+    {
+        var (context, output) = Element("lorvivio-chart");
+        await new ChartTagHelper { Data = """[{"x":1}]""", Items = new[] { new { X = 2 } } }.ProcessAsync(context, output);
+        Assert.Contains("rawData: [{\"x\":1}]", output.Attributes["x-data"].Value.ToString());
+
+        var (columnContext, column) = Element("lorvivio-data-grid-col");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new LorvivioDataGridColumnTagHelper { Key = "name" }.ProcessAsync(columnContext, column));
+    }
+
+    [Fact]
+    public async Task An_upload_error_replaces_its_help_text()
+    {
+        var (context, output) = Element("lorvivio-file-upload");
+        await new FileUploadTagHelper { Label = "Photo", HelpText = "PNG only", ErrorMessage = "Too large" }.ProcessAsync(context, output);
+        var html = output.Content.GetContent();
+        Assert.Contains("Too large", html);
+        Assert.DoesNotContain("PNG only", html);
+    }
+}
