@@ -15,15 +15,15 @@ public class CliTests(ServerFixture server)
     private async Task<string> AuthorizedHome()
     {
         var home = server.NewHome();
-        await server.CliIn(home, null, "config", "set-api", server.BaseUrl);
-        await server.CliIn(home, null, "config", "auth", server.ClientId, server.ClientSecret);
+        await server.CliIn(home, "config", "set-api", server.BaseUrl);
+        await server.CliIn(home, "config", "auth", server.ClientId, server.ClientSecret);
         return home;
     }
 
     [Fact]
     public async Task Quickstart_on_a_database_that_has_the_tenant_reports_it_and_adds_nothing()
     {
-        var output = await server.CliIn(server.NewHome(), null, "quickstart", "--database", server.Database,
+        var output = await server.CliIn(server.NewHome(), "quickstart", "--database", server.Database,
             "--port", server.Port.ToString(), "--name", "Test Co", "--email", ServerFixture.Email);
         Assert.Contains("already exists", output);
         Assert.Equal(1L, await server.Scalar<long>("SELECT COUNT(*) FROM \"Tenants\" WHERE \"Name\" = @name", ("@name", "Test Co")));
@@ -34,11 +34,11 @@ public class CliTests(ServerFixture server)
     {
         var home = await AuthorizedHome();
         Assert.DoesNotContain(server.ClientSecret, await File.ReadAllTextAsync(Path.Combine(home, ".pelvero", "config.json")));
-        Assert.Contains("Configured (encrypted)", await server.CliIn(home, null, "config", "show"));
-        Assert.Contains("Test Co", await server.CliIn(home, null, "tenant", "list"));
+        Assert.Contains("Configured (encrypted)", await server.CliIn(home, "config", "show"));
+        Assert.Contains("Test Co", await server.CliIn(home, "tenant", "list"));
 
         Assert.Contains("cleared successfully", await server.Tty(home, ["config", "clear-auth"], ("[y/n]", "y")));
-        var refused = await server.CliIn(home, null, "tenant", "list");
+        var refused = await server.CliIn(home, "tenant", "list");
         Assert.Contains("Authentication required", refused);
         Assert.DoesNotContain("   at ", refused);
     }
@@ -47,14 +47,14 @@ public class CliTests(ServerFixture server)
     public async Task Tenant_register_verify_show_and_list()
     {
         var home = await AuthorizedHome();
-        var registered = await server.CliIn(home, null, "tenant", "register", "owner@cli.test", "Cli Co");
+        var registered = await server.CliIn(home, "tenant", "register", "owner@cli.test", "Cli Co");
         var tenantId = Regex.Match(registered, "tenant verify ([0-9a-f-]{36})").Groups[1].Value;
         var token = await server.Scalar<string>("SELECT \"VerificationToken\" FROM \"Tenants\" WHERE \"Id\" = @id", ("@id", tenantId));
 
-        Assert.Contains("verified successfully", await server.CliIn(home, null, "tenant", "verify", tenantId, token));
-        Assert.Contains("Invalid verification token", await server.CliIn(home, null, "tenant", "verify", tenantId, token));
-        Assert.Matches(@"Verified\s+│ Yes", await server.CliIn(home, null, "tenant", "show", tenantId));
-        var list = await server.CliIn(home, null, "tenant", "list");
+        Assert.Contains("verified successfully", await server.CliIn(home, "tenant", "verify", tenantId, token));
+        Assert.Contains("Invalid verification token", await server.CliIn(home, "tenant", "verify", tenantId, token));
+        Assert.Matches(@"Verified\s+│ Yes", await server.CliIn(home, "tenant", "show", tenantId));
+        var list = await server.CliIn(home, "tenant", "list");
         Assert.Contains("Test Co", list);
         Assert.DoesNotContain("Cli Co", list);
     }
@@ -63,22 +63,22 @@ public class CliTests(ServerFixture server)
     public async Task Client_create_list_show_and_revoke()
     {
         var home = await AuthorizedHome();
-        var clientId = Regex.Match(await server.CliIn(home, null, "client", "create", Tenant), @"Client ID: (client_\w+)").Groups[1].Value;
-        Assert.Contains(clientId, await server.CliIn(home, null, "client", "list", Tenant));
-        Assert.Matches(@"Status\s+│ Active", await server.CliIn(home, null, "client", "show", Tenant, clientId));
+        var clientId = Regex.Match(await server.CliIn(home, "client", "create", Tenant), @"Client ID: (client_\w+)").Groups[1].Value;
+        Assert.Contains(clientId, await server.CliIn(home, "client", "list", Tenant));
+        Assert.Matches(@"Status\s+│ Active", await server.CliIn(home, "client", "show", Tenant, clientId));
 
         Assert.Contains("revoked successfully", await server.Tty(home, ["client", "revoke", Tenant, clientId], ("[y/n]", "y")));
-        Assert.Matches(@"Status\s+│ Inactive", await server.CliIn(home, null, "client", "show", Tenant, clientId));
+        Assert.Matches(@"Status\s+│ Inactive", await server.CliIn(home, "client", "show", Tenant, clientId));
     }
 
     [Fact]
     public async Task User_create_list_show_update_password_and_delete()
     {
         var home = await AuthorizedHome();
-        var created = await server.CliIn(home, null, "user", "create", Tenant, "cli.user@test", "Secret123!");
+        var created = await server.CliIn(home, "user", "create", Tenant, "cli.user@test", "Secret123!");
         var userId = Regex.Match(created, @"User ID\s+│ ([0-9a-f-]{36})").Groups[1].Value;
-        Assert.Contains("already exists", await server.CliIn(home, null, "user", "create", Tenant, "cli.user@test", "Secret123!"));
-        Assert.Contains(userId[..8], await server.CliIn(home, null, "user", "list", Tenant));
+        Assert.Contains("already exists", await server.CliIn(home, "user", "create", Tenant, "cli.user@test", "Secret123!"));
+        Assert.Contains(userId[..8], await server.CliIn(home, "user", "list", Tenant));
 
         var updated = await server.Tty(home, ["user", "update", Tenant, userId],
             ("New email", "cli.renamed@test"), ("First name", "Una"), ("Last name", "Mayer"));
@@ -87,7 +87,7 @@ public class CliTests(ServerFixture server)
         await server.LoginTokenAsync(server.Subdomain, "cli.renamed@test", "NewPass123!");
 
         Assert.Contains("deleted successfully", await server.Tty(home, ["user", "delete", Tenant, userId], ("[y/n]", "y")));
-        Assert.Contains("was not found", await server.CliIn(home, null, "user", "show", Tenant, userId));
+        Assert.Contains("was not found", await server.CliIn(home, "user", "show", Tenant, userId));
     }
 
     [Fact]
@@ -100,7 +100,7 @@ public class CliTests(ServerFixture server)
         try
         {
             Assert.True((await server.WaitFor($"https://localhost:{port}/health")).IsSuccessStatusCode);
-            Assert.Contains("Server stopped", await server.CliIn(home, null, "stop"));
+            Assert.Contains("Server stopped", await server.CliIn(home, "stop"));
             Assert.True(serve.WaitForExit(10_000));
         }
         finally
@@ -136,7 +136,7 @@ public class CliTests(ServerFixture server)
         try
         {
             var home = server.NewHome();
-            Task<string> Cloud(params string[] args) => server.CliIn(home, null, ["cloud", .. args]);
+            Task<string> Cloud(params string[] args) => server.CliIn(home, ["cloud", .. args]);
             await server.WaitFor($"http://localhost:{port}/api/developers/me");
             await Cloud("config", "url", $"http://localhost:{port}");
             Assert.Contains("Not logged in", await Cloud("tenant", "list"));

@@ -117,12 +117,11 @@ public sealed class ServerFixture : IAsyncLifetime
     /// <summary>
     /// Runs `pelvero` with the given arguments in this fixture's HOME and answers what it printed.
     /// </summary>
-    public async Task<string> Cli(params string[] args) => await CliIn(Path.Combine(Root, "home"), null, args);
+    public async Task<string> Cli(params string[] args) => await CliIn(Path.Combine(Root, "home"), args);
 
-    public async Task<string> CliIn(string home, string? input, params string[] args)
+    public async Task<string> CliIn(string home, params string[] args)
     {
         using var process = Process.Start(CliStart(home, args))!;
-        if (input != null) await process.StandardInput.WriteAsync(input);
         process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
