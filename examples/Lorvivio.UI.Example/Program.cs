@@ -18,7 +18,7 @@ Employee[] employees =
 ];
 
 // Answers one page of rows as {data, total}, the shape the data grid reads by default.
-IResult Page(IEnumerable<Employee> rows, int page = 1, int pageSize = 10, string? sortColumn = null, string? sortDirection = null, string? search = null)
+IResult Page(IEnumerable<Employee> rows, int page, int pageSize, string? sortColumn = null, string? sortDirection = null, string? search = null)
 {
     if (!string.IsNullOrWhiteSpace(search))
         rows = rows.Where(e => e.Name.Contains(search, StringComparison.OrdinalIgnoreCase) || e.Email.Contains(search, StringComparison.OrdinalIgnoreCase));
