@@ -44,6 +44,14 @@ public class CliTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Config_show_and_cloud_config_show_print_the_default_urls_before_anything_is_saved()
+    {
+        var home = server.NewHome();
+        Assert.Contains("https://api.cloud-auth.example", await server.CliIn(home, "config", "show"));
+        Assert.Contains("https://auth.cloud-auth.example", await server.CliIn(home, "cloud", "config", "show"));
+    }
+
+    [Fact]
     public async Task Tenant_register_verify_show_and_list()
     {
         var home = await AuthorizedHome();

@@ -198,10 +198,10 @@ public class ConfigurationService
         // stored ciphertext.
         return new CliConfig
         {
-            ApiBaseUrl = _config!.ApiBaseUrl,
-            ClientId = _config.ClientId,
+            ApiBaseUrl = ApiBaseUrl,
+            ClientId = _config!.ClientId,
             ClientSecret = "[ENCRYPTED]",
-            CloudApiUrl = _config.CloudApiUrl,
+            CloudApiUrl = CloudApiUrl,
             CloudApiKey = !string.IsNullOrEmpty(_config.CloudApiKey) ? "[ENCRYPTED]" : null,
             CloudDeveloperEmail = _config.CloudDeveloperEmail,
             ActiveTenantId = _config.ActiveTenantId,
