@@ -74,6 +74,7 @@ public class CliTests(ServerFixture server)
         var clientId = Regex.Match(await server.CliIn(home, "client", "create", Tenant), @"Client ID: (client_\w+)").Groups[1].Value;
         Assert.Contains(clientId, await server.CliIn(home, "client", "list", Tenant));
         Assert.Matches(@"Status\s+│ Active", await server.CliIn(home, "client", "show", Tenant, clientId));
+        Assert.Matches(@"Last Used\s+│ \d{4}-", await server.CliIn(home, "client", "show", Tenant, server.ClientId));
 
         Assert.Contains("revoked successfully", await server.Tty(home, ["client", "revoke", Tenant, clientId], ("[y/n]", "y")));
         Assert.Matches(@"Status\s+│ Inactive", await server.CliIn(home, "client", "show", Tenant, clientId));

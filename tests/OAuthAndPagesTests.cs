@@ -1,7 +1,8 @@
 /*
- * The browser and OAuth jobs: dashboard sign-in and tenants page, the authorization-code flow
- * with PKCE through the login and consent pages, refresh and revoke, the client-credentials
- * grant, and discovery/JWKS against the server's own token validation.
+ * The browser and OAuth jobs: dashboard sign-in and tenants page, the printed sign-in links, the
+ * authorization-code flow with PKCE through the login and consent pages, an id_token a client's
+ * OpenID Connect validator accepts, refresh and revoke, the client-credentials grant, and
+ * discovery/JWKS against the server's own token validation.
  */
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
@@ -12,6 +13,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using PelveRo.Core.Models;
 using PelveRo.Server.Services;
@@ -63,13 +65,27 @@ public class OAuthAndPagesTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task The_printed_sign_in_links_open_the_form_for_their_tenant_and_sign_in_to_the_dashboard()
+    {
+        foreach (var link in new[] { $"/login/{server.Subdomain}", $"/Login?token={server.TenantId}" })
+        {
+            var http = server.Client(cookies: true);
+            Assert.Contains($"name=\"Tenant\" value=\"{server.Subdomain}\"", await http.GetStringAsync(link));
+            Assert.Equal("/Dashboard/Tenants", (await PostForm(http, link, link, Credentials())).Headers.Location!.OriginalString);
+            Assert.Contains("Test Co Client", await http.GetStringAsync("/Dashboard/Tenants"));
+        }
+    }
+
+    [Fact]
     public async Task Authorization_code_flow_with_pkce_gives_tokens_that_refresh_and_revoke()
     {
         var http = server.Client(cookies: true);
         var verifier = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
         var challenge = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var validator = new OpenIdConnectProtocolValidator();
+        var nonce = validator.GenerateNonce();
         var authorize = $"/oauth/authorize?client_id={server.ClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}" +
-                        $"&response_type=code&scope=openid%20profile&state=xyz&code_challenge={challenge}&code_challenge_method=S256&nonce=n1";
+                        $"&response_type=code&scope=openid%20profile&state=xyz&code_challenge={challenge}&code_challenge_method=S256&nonce={Uri.EscapeDataString(nonce)}";
         var consentUrl = (await http.GetAsync(authorize)).Headers.Location!.OriginalString;
         var loginUrl = (await http.GetAsync(consentUrl)).Headers.Location!.PathAndQuery;
         Assert.StartsWith("/Login/Account/Login", loginUrl);
@@ -79,7 +95,7 @@ public class OAuthAndPagesTests(ServerFixture server)
         var allow = await PostForm(http, consentUrl, "/Login/Account/Authorize?handler=Allow", new()
         {
             ["ClientId"] = server.ClientId, ["ResponseType"] = "code", ["RedirectUri"] = RedirectUri, ["Scope"] = "openid profile",
-            ["State"] = "xyz", ["CodeChallenge"] = challenge, ["CodeChallengeMethod"] = "S256", ["Nonce"] = "n1"
+            ["State"] = "xyz", ["CodeChallenge"] = challenge, ["CodeChallengeMethod"] = "S256", ["Nonce"] = nonce
         });
         var callback = allow.Headers.Location!;
         Assert.StartsWith(RedirectUri, callback.OriginalString);
@@ -94,7 +110,12 @@ public class OAuthAndPagesTests(ServerFixture server)
         var wrongVerifier = await Token(http, Exchange("not-the-verifier"), HttpStatusCode.BadRequest);
         Assert.Equal("Invalid code_verifier", wrongVerifier.GetProperty("error_description").GetString());
         var tokens = await Token(http, Exchange(verifier));
-        Assert.Equal("n1", new JwtSecurityTokenHandler().ReadJwtToken(tokens.GetProperty("id_token").GetString()).Payload.Nonce);
+        var idToken = tokens.GetProperty("id_token").GetString();
+        validator.ValidateTokenResponse(new OpenIdConnectProtocolValidationContext
+        {
+            Nonce = nonce, ValidatedIdToken = new JwtSecurityTokenHandler().ReadJwtToken(idToken),
+            ProtocolMessage = new OpenIdConnectMessage { IdToken = idToken, AccessToken = tokens.GetProperty("access_token").GetString() }
+        });
         await Token(http, Exchange(verifier), HttpStatusCode.BadRequest);
 
         var validate = await server.Client(token: tokens.GetProperty("access_token").GetString()).GetAsync($"/api/auth/{server.Subdomain}/validate");

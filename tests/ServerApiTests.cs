@@ -49,6 +49,14 @@ public class ServerApiTests(ServerFixture server)
         var http = server.Client(token: await server.LoginTokenAsync(server.Subdomain, ServerFixture.Email, ServerFixture.Password));
         var stats = await Json(await http.GetAsync($"/api/dashboard/{server.TenantId}/stats"));
         Assert.True(stats.GetProperty("totalUsers").GetInt32() >= 1);
+
+        var userId = await server.Scalar<string>("SELECT \"Id\" FROM \"Users\" WHERE \"TenantId\" = @t", ("@t", server.TenantId.ToString()));
+        await server.Scalar<long>("INSERT INTO \"RefreshTokens\" (\"Id\", \"TenantId\", \"UserId\", \"Token\", \"ExpiresAt\", \"CreatedAt\") " +
+            "VALUES (@id, @t, @u, @id, @expires, @created); SELECT 1", ("@id", Guid.NewGuid().ToString()), ("@t", server.TenantId.ToString()),
+            ("@u", userId), ("@expires", DateTime.UtcNow.AddHours(2)), ("@created", DateTime.UtcNow.AddHours(-20)));
+        var after = await Json(await http.GetAsync($"/api/dashboard/{server.TenantId}/stats"));
+        Assert.Equal(stats.GetProperty("recentAuthEvents").GetInt32() + 1, after.GetProperty("recentAuthEvents").GetInt32());
+        Assert.Equal(stats.GetProperty("activeSessions").GetInt32() + 1, after.GetProperty("activeSessions").GetInt32());
         var activity = await Json(await http.GetAsync($"/api/dashboard/{server.TenantId}/activity"));
         Assert.Contains(activity.EnumerateArray(), a => a.GetProperty("description").GetString() == $"User registered: {ServerFixture.Email}");
         var tenants = await Json(await http.GetAsync("/api/dashboard/tenants"));

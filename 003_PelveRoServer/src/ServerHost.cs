@@ -63,7 +63,8 @@ public static class ServerHost
         builder.WebHost.UseUrls($"https://localhost:{port}");
 
         // Add services to the container
-        builder.Services.AddRazorPages()
+        // The sign-in links that quickstart and `dashboard start` print open the dashboard sign-in.
+        builder.Services.AddRazorPages(options => options.Conventions.AddAreaPageRoute("Dashboard", "/Login", "login/{subdomain?}"))
             .AddApplicationPart(typeof(ServerHost).Assembly);
         builder.Services.AddControllers();
         builder.Services.AddOpenApi("v1", options =>
@@ -150,6 +151,8 @@ public static class ServerHost
         // TokenService signs with the same issuer and audience the bearer handler checks.
         builder.Configuration["Jwt:Issuer"] = jwtIssuer;
         builder.Configuration["Jwt:Audience"] = jwtAudience;
+        // EmailService builds the verification link from the server's own URL.
+        builder.Configuration["ApiBaseUrl"] ??= $"https://localhost:{port}";
 
         // Configure signing key service with PelveRo.Core
         var signingKeyService = new SigningKeyService(builder.Configuration,

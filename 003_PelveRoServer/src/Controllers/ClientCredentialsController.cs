@@ -301,7 +301,8 @@ public class ClientCredentialsController : ControllerBase
             Name = c.Name,
             IsActive = c.IsActive,
             CreatedAt = c.CreatedAt,
-            RevokedAt = c.RevokedAt
+            RevokedAt = c.RevokedAt,
+            LastUsedAt = c.LastUsedAt
         };
     }
 }

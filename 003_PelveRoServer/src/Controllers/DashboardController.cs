@@ -68,18 +68,18 @@ public class DashboardController : ControllerBase
             var clients = await _clientCredentialService.ListClientCredentialsAsync(tenantId);
 
             // A session counts as active when its refresh token is not revoked and expires after
-            // now. The timestamp is passed as a round-trip ("o") string, so the comparison depends
-            // on ExpiresAt being stored in that same text form.
+            // now. The timestamp is passed as a DateTime, which SQLite receives in the same text
+            // form as the stored ExpiresAt, so the text comparison orders them by time.
             var activeSessions = await _connection.QueryAsync<RefreshToken>(
                 "SELECT * FROM \"RefreshTokens\" WHERE \"TenantId\" = @TenantId AND \"IsRevoked\" = 0 AND \"ExpiresAt\" > @Now",
-                new { TenantId = tenantId, Now = DateTime.UtcNow.ToString("o") });
+                new { TenantId = tenantId, Now = DateTime.UtcNow });
 
             // RecentAuthEvents counts refresh tokens created in the last 24 hours, compared the
-            // same way as a string.
+            // same way.
             var since = DateTime.UtcNow.AddDays(-1);
             var authEvents = await _connection.QueryAsync<RefreshToken>(
                 "SELECT * FROM \"RefreshTokens\" WHERE \"TenantId\" = @TenantId AND \"CreatedAt\" > @Since",
-                new { TenantId = tenantId, Since = since.ToString("o") });
+                new { TenantId = tenantId, Since = since });
 
             // Total and active counts each enumerate the same users and clients results.
             // LastUpdated is the time the response is built, not a stored value.

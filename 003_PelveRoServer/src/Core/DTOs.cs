@@ -25,6 +25,7 @@ public class ClientCredentialResponseDto
     public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? RevokedAt { get; set; }
+    public DateTime? LastUsedAt { get; set; }
 }
 
 public class ClientCredentialWithSecretDto

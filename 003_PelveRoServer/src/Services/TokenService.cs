@@ -36,7 +36,8 @@ public class TokenService(IConfiguration configuration, ISigningKeyService signi
             new(JwtRegisteredClaimNames.GivenName, user.FirstName),
             new(JwtRegisteredClaimNames.FamilyName, user.LastName),
             new("tenant_id", tenant.Id.ToString()),
-            new(JwtRegisteredClaimNames.AuthTime, new DateTimeOffset(authTime).ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64)
+            new(JwtRegisteredClaimNames.AuthTime, new DateTimeOffset(authTime).ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64),
+            new(JwtRegisteredClaimNames.Iat, DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64)
         };
         if (!string.IsNullOrEmpty(nonce)) claims.Add(new Claim(JwtRegisteredClaimNames.Nonce, nonce));
         return Task.FromResult(CreateToken(clientId, DateTime.UtcNow.AddHours(1), claims.ToArray()));

@@ -1,5 +1,6 @@
 /*
- * Sign-in form shared by the Login area (/Login/Account/Login) and the dashboard (/Dashboard/Login).
+ * Sign-in form shared by the Login area (/Login/Account/Login) and the dashboard (/Dashboard/Login,
+ * also reached as /login/{subdomain} and /Login?token={tenantId}).
  * It checks the tenant and the user's credentials as AuthController.Login does, then signs in with
  * the cookie scheme of the area the request came through and returns to ReturnUrl.
  */
@@ -19,10 +20,14 @@ public class LoginModel(ITenantService tenantService, IUserService userService) 
     [BindProperty] public string Password { get; set; } = string.Empty;
     public string? ErrorMessage { get; set; }
 
-    private bool IsDashboard => Request.Path.StartsWithSegments("/dashboard", StringComparison.OrdinalIgnoreCase);
+    private bool IsDashboard => (string?)RouteData.Values["area"] == "Dashboard";
 
-    public void OnGet()
+    /// <summary>
+    /// Fills in the tenant from the /login/{subdomain} link or the tenant id in /Login?token=.
+    /// </summary>
+    public async Task OnGetAsync(string? subdomain, Guid? token)
     {
+        Tenant = subdomain ?? (token is { } tenantId ? (await tenantService.GetTenantByIdAsync(tenantId))?.Subdomain : null) ?? "";
     }
 
     public async Task<IActionResult> OnPostAsync()
