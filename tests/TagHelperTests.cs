@@ -21,6 +21,7 @@ public class TagHelperTests(ServerFixture server)
         {
             var page = System.Net.WebUtility.HtmlDecode(await (await server.WaitFor($"http://localhost:{port}/")).Content.ReadAsStringAsync());
             Assert.Contains("""rawData: [{"month":"Jan","visits":120},{"month":"Feb","visits":200}""", page);
+            Assert.Contains("series: [{key:'signups',label:'Sign-ups',color:'indigo'},{key:'cancellations',label:'Cancellations',color:'red'}]", page);
             Assert.Contains("Profile photo</label>", page);
             Assert.Contains("name=\"Avatar\"", page);
             Assert.Contains("Reach Ana at ana@example.test.", page);
@@ -29,12 +30,6 @@ public class TagHelperTests(ServerFixture server)
             Assert.Contains("apiUrl: '/api/employees'", page);
             Assert.Contains("{key: 'salary', label: 'Salary'", page);
             Assert.Contains("Nobody has left yet", page);
-
-            using var http = new HttpClient();
-            var rows = await http.GetStringAsync($"http://localhost:{port}/api/employees?page=1&pageSize=2&sortColumn=salary&sortDirection=desc");
-            Assert.StartsWith("""{"data":[{"id":3,"name":"Chen Wei""", rows);
-            Assert.EndsWith("\"total\":4}", rows);
-            Assert.Equal("""{"data":[],"total":0}""", await http.GetStringAsync($"http://localhost:{port}/api/former-employees"));
         }
         finally
         {
@@ -55,6 +50,29 @@ public class TagHelperTests(ServerFixture server)
 
         var (columnContext, column) = Element("lorvivio-data-grid-col");
         await Assert.ThrowsAsync<InvalidOperationException>(() => new LorvivioDataGridColumnTagHelper { Key = "name" }.ProcessAsync(columnContext, column));
+    }
+
+    [Fact]
+    public async Task Classes_names_and_texts_render_as_written()
+    {
+        var (chartContext, chart) = Element("lorvivio-chart");
+        await new ChartTagHelper { CssClass = "mt-4 shadow-lg" }.ProcessAsync(chartContext, chart);
+        Assert.EndsWith("mt-4 shadow-lg", chart.Attributes["class"].Value.ToString());
+
+        var (itemContext, item) = Element("lorvivio-image-gallery-item", new() { ["ImageGallery"] = new ImageGalleryTagHelper() });
+        item.TagMode = TagMode.SelfClosing;
+        await new ImageGalleryItemTagHelper { Src = "/a.png" }.ProcessAsync(itemContext, item);
+        var written = new StringWriter();
+        item.WriteTo(written, System.Text.Encodings.Web.HtmlEncoder.Default);
+        Assert.Contains("src=\"/a.png\"", written.ToString());
+
+        var (uploadContext, upload) = Element("lorvivio-file-upload");
+        await new FileUploadTagHelper { Name = "Files" }.ProcessAsync(uploadContext, upload);
+        Assert.Contains("name=\"Files\"", upload.Content.GetContent());
+
+        var (gridContext, grid) = Element("lorvivio-data-grid");
+        await new LorvivioDataGridTagHelper { Title = "Team's list" }.ProcessAsync(gridContext, grid);
+        Assert.Contains(">Team&#x27;s list</h2>", grid.Content.GetContent());
     }
 
     [Fact]

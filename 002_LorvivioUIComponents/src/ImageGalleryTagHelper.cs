@@ -278,6 +278,7 @@ public class ImageGalleryItemTagHelper : LorvivioTagHelperBase
             });
 
             output.TagName = "div";
+            output.TagMode = TagMode.StartTagAndEndTag;
 
             var classList = new System.Collections.Generic.List<string> { "relative", "overflow-hidden", "group" };
 

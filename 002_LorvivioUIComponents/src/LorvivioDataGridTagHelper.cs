@@ -877,7 +877,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		                                <circle class="opacity-25" cx="12" cy="12" r="10" stroke="currentColor" stroke-width="4"></circle>
 		                                <path class="opacity-75" fill="currentColor" d="M4 12a8 8 0 018-8V0C5.373 0 0 5.373 0 12h4zm2 5.291A7.962 7.962 0 014 12H0c0 3.042 1.135 5.824 3 7.938l3-2.647z"></path>
 		                            </svg>
-		                            <span class="text-sm text-slate-500">{{EscapeJavaScriptString(LoadingMessage)}}</span>
+		                            <span class="text-sm text-slate-500">{{EscapeHtml(LoadingMessage)}}</span>
 		                        </div>
 		                    </td>
 		                </tr>
@@ -891,7 +891,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		                            <svg class="h-8 w-8 text-red-400" fill="none" viewBox="0 0 24 24" stroke="currentColor">
 		                                <path stroke-linecap="round" stroke-linejoin="round" stroke-width="2" d="M12 9v2m0 4h.01m-6.938 4h13.856c1.54 0 2.502-1.667 1.732-3L13.732 4c-.77-1.333-2.694-1.333-3.464 0L3.34 16c-.77 1.333.192 3 1.732 3z" />
 		                            </svg>
-		                            <span class="text-sm text-red-600">{{EscapeJavaScriptString(ErrorMessage)}}</span>
+		                            <span class="text-sm text-red-600">{{EscapeHtml(ErrorMessage)}}</span>
 		                            <span class="text-xs text-slate-500" x-text="error"></span>
 		                            <button @click="refresh()" class="mt-2 px-4 py-2 text-sm font-medium text-white bg-indigo-600 rounded-md hover:bg-indigo-700 focus:outline-none focus:ring-2 focus:ring-indigo-500">
 		                                Try Again
@@ -909,7 +909,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		                            <svg class="h-12 w-12 text-slate-300" fill="none" viewBox="0 0 24 24" stroke="currentColor">
 		                                <path stroke-linecap="round" stroke-linejoin="round" stroke-width="1" d="M20 13V6a2 2 0 00-2-2H6a2 2 0 00-2 2v7m16 0v5a2 2 0 01-2 2H6a2 2 0 01-2-2v-5m16 0h-2.586a1 1 0 00-.707.293l-2.414 2.414a1 1 0 01-.707.293h-3.172a1 1 0 01-.707-.293l-2.414-2.414A1 1 0 006.586 13H4" />
 		                            </svg>
-		                            <span class="text-sm text-slate-500">{{EscapeJavaScriptString(EmptyMessage)}}</span>
+		                            <span class="text-sm text-slate-500">{{EscapeHtml(EmptyMessage)}}</span>
 		                        </div>
 		                    </td>
 		                </tr>
@@ -1026,8 +1026,8 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		    <div class="flex flex-col md:flex-row md:items-center md:justify-between gap-4">
 		        <!-- Title Section -->
 		        <div class="flex-1">
-		            {{(string.IsNullOrEmpty(Title) ? "" : "<h2 class=\"text-lg font-semibold text-slate-900\">" + EscapeJavaScriptString(Title) + "</h2>")}}
-		            {{(string.IsNullOrEmpty(Description) ? "" : "<p class=\"mt-1 text-sm text-slate-500\">" + EscapeJavaScriptString(Description) + "</p>")}}
+		            {{(string.IsNullOrEmpty(Title) ? "" : "<h2 class=\"text-lg font-semibold text-slate-900\">" + EscapeHtml(Title) + "</h2>")}}
+		            {{(string.IsNullOrEmpty(Description) ? "" : "<p class=\"mt-1 text-sm text-slate-500\">" + EscapeHtml(Description) + "</p>")}}
 		        </div>
 
 		        <!-- Controls Section -->
@@ -1038,7 +1038,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		                    type="text"
 		                    x-model="search"
 		                    @input="handleSearch()"
-		                    placeholder="{{EscapeJavaScriptString(SearchPlaceholder)}}"
+		                    placeholder="{{EscapeHtmlAttribute(SearchPlaceholder)}}"
 		                    class="w-full md:w-64 pl-10 pr-4 py-2 text-sm border border-slate-300 rounded-xl focus:ring-2 focus:ring-indigo-500 focus:border-indigo-500"
 		                >
 		                <svg class="absolute left-3 top-2.5 h-4 w-4 text-slate-400" fill="none" viewBox="0 0 24 24" stroke="currentColor">

@@ -65,10 +65,15 @@ public abstract class LorvivioFormTagHelperBase : LorvivioTagHelperBase
     public bool Required { get; set; }
 
     /// <summary>
-    /// The bound field's full name (with the view's prefix), as the form posts it.
+    /// The field's name where no asp-for binds it.
+    /// </summary>
+    public string? Name { get; set; }
+
+    /// <summary>
+    /// The bound field's full name (with the view's prefix), as the form posts it, else Name.
     /// </summary>
     protected string GetInputName() =>
-        For is null ? "" : ViewContext?.ViewData.TemplateInfo.GetFullHtmlFieldName(For.Name) ?? For.Name;
+        For is null ? Name ?? "" : ViewContext?.ViewData.TemplateInfo.GetFullHtmlFieldName(For.Name) ?? For.Name;
 
     protected string GetInputId() =>
         For is null ? GenerateUniqueId("field") : TagBuilder.CreateSanitizedId(GetInputName(), "_");

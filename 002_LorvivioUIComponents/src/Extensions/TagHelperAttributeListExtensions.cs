@@ -1,5 +1,5 @@
 /*
- * Adds a class to an element's existing class attribute instead of replacing it.
+ * Adds classes to an element's existing class attribute instead of replacing it.
  */
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Mvc.TagHelpers;
@@ -12,6 +12,7 @@ public static class TagHelperAttributeListExtensions
     public static void AppendInClassValue(this TagHelperAttributeList attributes, string cssClass)
     {
         var output = new TagHelperOutput("div", attributes, (_, _) => Task.FromResult<TagHelperContent>(new DefaultTagHelperContent()));
-        output.AddClass(cssClass, HtmlEncoder.Default);
+        foreach (var name in cssClass.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            output.AddClass(name, HtmlEncoder.Default);
     }
 }
