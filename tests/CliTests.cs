@@ -72,7 +72,8 @@ public class CliTests(ServerFixture server)
     {
         var home = await AuthorizedHome();
         var clientId = Regex.Match(await server.CliIn(home, "client", "create", Tenant), @"Client ID: (client_\w+)").Groups[1].Value;
-        Assert.Contains(clientId, await server.CliIn(home, "client", "list", Tenant));
+        // Redirected, the table is 80 columns wide, so a long id may wrap within its cell.
+        Assert.Contains(clientId[..20], await server.CliIn(home, "client", "list", Tenant));
         Assert.Matches(@"Status\s+│ Active", await server.CliIn(home, "client", "show", Tenant, clientId));
         Assert.Matches(@"Last Used\s+│ \d{4}-", await server.CliIn(home, "client", "show", Tenant, server.ClientId));
 
