@@ -112,6 +112,15 @@ public class CliTests(ServerFixture server)
             Assert.True((await server.WaitFor($"https://localhost:{port}/health")).IsSuccessStatusCode);
             Assert.Contains("Server stopped", await server.CliIn(home, "stop"));
             Assert.True(serve.WaitForExit(10_000));
+
+            // A PID file left by a server that is gone, whose id a later process has taken.
+            using var later = Process.Start("sleep", "60");
+            var pidFile = Path.Combine(home, "data", "PelveRo", "server.pid");
+            await File.WriteAllTextAsync(pidFile, later.Id.ToString());
+            File.SetLastWriteTime(pidFile, DateTime.Now.AddHours(-1));
+            Assert.Contains("belongs to another process", await server.CliIn(home, "stop"));
+            Assert.False(later.HasExited);
+            later.Kill();
         }
         finally
         {

@@ -165,11 +165,9 @@ public static class CloudCommands
             description: "Skip confirmation prompt");
         deleteCommand.AddArgument(deleteTenantIdArg);
         deleteCommand.AddOption(forceOption);
-        // This handler passes only the client, the tenant ID and the flag, so DeleteTenantAsync
-        // has no access to configuration.
         deleteCommand.SetHandler(async (string tenantId, bool force) =>
         {
-            await DeleteTenantAsync(apiClient, tenantId, force);
+            await DeleteTenantAsync(apiClient, configService, tenantId, force);
         }, deleteTenantIdArg, forceOption);
 
         tenantCommand.AddCommand(createCommand);
@@ -654,7 +652,7 @@ public static class CloudCommands
     /// Prompts unless force is set; a declined prompt prints "Cancelled." and returns before any
     /// request is made.
     /// </summary>
-    private static async Task DeleteTenantAsync(MeldavanApiClient apiClient, string tenantId, bool force)
+    private static async Task DeleteTenantAsync(MeldavanApiClient apiClient, ConfigurationService configService, string tenantId, bool force)
     {
         if (!force && !ConsoleUI.PromptConfirm($"Are you sure you want to delete tenant {tenantId}? This cannot be undone."))
         {
@@ -667,6 +665,8 @@ public static class CloudCommands
         // Only IsSuccess is checked because a delete reply carries no data to display.
         if (response.IsSuccess)
         {
+            // A deleted active tenant is no longer the default of the tenant-scoped commands.
+            if (configService.ActiveTenantId == tenantId) configService.SetActiveTenant(null, null);
             ConsoleUI.DisplaySuccess("Tenant deleted successfully.");
         }
         else
@@ -705,13 +705,13 @@ public static class CloudCommands
 
             ConsoleUI.DisplayKeyValue(
                 ("User ID", response.Data.UserId),
-                ("Email", response.Data.Email));
+                ("Email", Spectre.Console.Markup.Escape(response.Data.Email)));
 
             ConsoleUI.WriteBlankLine();
             // The panel shows the email and password as typed on the command line, not values
             // echoed by the server.
             ConsoleUI.DisplayPanel("Test Credentials",
-                $"Email: [bold]{email}[/]\nPassword: [bold]{password}[/]\n\nUse these credentials to test authentication flows.",
+                $"Email: [bold]{Spectre.Console.Markup.Escape(email)}[/]\nPassword: [bold]{Spectre.Console.Markup.Escape(password)}[/]\n\nUse these credentials to test authentication flows.",
                 Spectre.Console.Color.Cyan);
         }
         else

@@ -194,8 +194,8 @@ public static class QuickstartCommands
                 .AddColumn(new TableColumn("[bold]Setting[/]").LeftAligned())
                 .AddColumn(new TableColumn("[bold]Value[/]").LeftAligned());
 
-            testUserTable.AddRow("Email", $"[yellow]{email}[/]");
-            testUserTable.AddRow("Password", $"[yellow]{password}[/]");
+            testUserTable.AddRow("Email", $"[yellow]{email.EscapeMarkup()}[/]");
+            testUserTable.AddRow("Password", $"[yellow]{password.EscapeMarkup()}[/]");
 
             AnsiConsole.Write(
                 new Panel(testUserTable)

@@ -2,8 +2,8 @@
  * Runs the sign-in server inside this CLI process and lets a separate invocation stop it. serve
  * prints the URLs, writes the current process id to a PID file in the user's local application
  * data folder, and awaits the server host, removing the file when the host returns. stop reads
- * that file, kills the recorded process together with its children, and deletes the file whatever
- * the outcome of the kill.
+ * that file, kills the recorded process together with its children unless it started after the
+ * file was written, and deletes the file whatever the outcome of the kill.
  */
 using System.CommandLine;
 using System.Diagnostics;
@@ -89,11 +89,19 @@ public static class ServeCommands
             try
             {
                 // GetProcessById throws ArgumentException when no process has this id, for example
-                // after the server exited without removing the file. Killing the tree ends the CLI
-                // process that hosts the server.
+                // after the server exited without removing the file. A process that started after
+                // the file was written has reused the id of such a server and is left alone.
+                // Killing the tree ends the CLI process that hosts the server.
                 var process = Process.GetProcessById(pid);
-                process.Kill(entireProcessTree: true);
-                ConsoleUI.DisplaySuccess($"Server stopped (PID: {pid})");
+                if (process.StartTime > File.GetLastWriteTime(PidFilePath))
+                {
+                    ConsoleUI.DisplayWarning($"Server was not running (PID {pid} now belongs to another process).");
+                }
+                else
+                {
+                    process.Kill(entireProcessTree: true);
+                    ConsoleUI.DisplaySuccess($"Server stopped (PID: {pid})");
+                }
             }
             catch (ArgumentException)
             {
@@ -178,7 +186,7 @@ public static class ServeCommands
             [bold]OIDC Discovery:[/] {baseUrl}/.well-known/openid-configuration
             [bold]API Docs:[/] {baseUrl}/scalar/v1
             [bold]Dashboard:[/] {baseUrl}/dashboard
-            [bold]Database:[/] {fullDatabasePath}
+            [bold]Database:[/] {fullDatabasePath.EscapeMarkup()}
 
             [dim]Press Ctrl+C to stop the server[/]
             """,

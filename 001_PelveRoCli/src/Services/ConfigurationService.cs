@@ -162,9 +162,9 @@ public class ConfigurationService
     }
 
     /// <summary>
-    /// Sets the active tenant for cloud operations
+    /// Sets the active tenant for cloud operations; nulls clear it
     /// </summary>
-    public void SetActiveTenant(string tenantId, string subdomain)
+    public void SetActiveTenant(string? tenantId, string? subdomain)
     {
         EnsureConfigLoaded();
         _config!.ActiveTenantId = tenantId;

@@ -1,7 +1,7 @@
 /*
  * Static helpers over Spectre.Console that draw tables, key/value grids, panels, rules and
  * coloured status lines, and wrap text, secret, confirm and selection prompts plus a spinner
- * around work. Only the four status-line helpers escape their text. Headers, keys, values, titles,
+ * around work. Only the four status-line helpers and DisplayJson escape their text. Headers, keys, values, titles,
  * prompts and panel content are inserted as Spectre markup, so callers must escape any text that
  * may contain square brackets. The methods keep no state and write straight to the console.
  */
@@ -165,7 +165,7 @@ public static class ConsoleUI
     {
         // Indented so that nested objects show one property per line inside the panel.
         var json = JsonSerializer.Serialize(obj, new JsonSerializerOptions { WriteIndented = true });
-        var panel = new Panel(json)
+        var panel = new Panel(new Text(json))
         {
             Header = new PanelHeader("JSON Response"),
             Border = BoxBorder.Rounded
