@@ -109,7 +109,10 @@ public class OAuthAndPagesTests(ServerFixture server)
         };
         var wrongVerifier = await Token(http, Exchange("not-the-verifier"), HttpStatusCode.BadRequest);
         Assert.Equal("Invalid code_verifier", wrongVerifier.GetProperty("error_description").GetString());
-        var tokens = await Token(http, Exchange(verifier));
+        // Two exchanges of one code at once: only one of them gets tokens.
+        var exchanges = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ =>
+            http.PostAsync("/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>(Exchange(verifier)) { ["client_secret"] = server.ClientSecret }))));
+        var tokens = await Assert.Single(exchanges, r => r.IsSuccessStatusCode).Content.ReadFromJsonAsync<JsonElement>();
         var idToken = tokens.GetProperty("id_token").GetString();
         validator.ValidateTokenResponse(new OpenIdConnectProtocolValidationContext
         {
@@ -121,14 +124,16 @@ public class OAuthAndPagesTests(ServerFixture server)
         var validate = await server.Client(token: tokens.GetProperty("access_token").GetString()).GetAsync($"/api/auth/{server.Subdomain}/validate");
         Assert.Equal(HttpStatusCode.OK, validate.StatusCode);
 
-        Dictionary<string, string> Refresh(JsonElement from) => new()
+        Dictionary<string, string> Refresh(JsonElement from, string secret) => new()
         {
-            ["grant_type"] = "refresh_token", ["refresh_token"] = from.GetProperty("refresh_token").GetString()!, ["client_id"] = server.ClientId
+            ["grant_type"] = "refresh_token", ["refresh_token"] = from.GetProperty("refresh_token").GetString()!,
+            ["client_id"] = server.ClientId, ["client_secret"] = secret
         };
-        var refreshed = await Token(http, Refresh(tokens));
-        await Token(http, Refresh(tokens), HttpStatusCode.BadRequest);
+        await Token(http, Refresh(tokens, ""), HttpStatusCode.Unauthorized);
+        var refreshed = await Token(http, Refresh(tokens, server.ClientSecret));
+        await Token(http, Refresh(tokens, server.ClientSecret), HttpStatusCode.BadRequest);
         await http.PostAsync("/oauth/revoke", new FormUrlEncodedContent(new Dictionary<string, string> { ["token"] = refreshed.GetProperty("refresh_token").GetString()! }));
-        await Token(http, Refresh(refreshed), HttpStatusCode.BadRequest);
+        await Token(http, Refresh(refreshed, server.ClientSecret), HttpStatusCode.BadRequest);
     }
 
     [Fact]

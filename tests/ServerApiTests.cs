@@ -99,7 +99,9 @@ public class ServerApiTests(ServerFixture server)
         var updated = await Json(await http.PutAsJsonAsync($"{users}/{id}", new { lastName = "Lee" }));
         Assert.Equal("Lee", updated.GetProperty("lastName").GetString());
         Assert.Equal(HttpStatusCode.NoContent, (await http.PutAsJsonAsync($"{users}/{id}/password", new { password = "SecondPass2" })).StatusCode);
-        await server.LoginTokenAsync(server.Subdomain, "ann@test.dev", "SecondPass2");
+        var annToken = await server.LoginTokenAsync(server.Subdomain, "ann@test.dev", "SecondPass2");
+        await http.PutAsJsonAsync($"{users}/{id}", new { isActive = false });
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client(token: annToken).GetAsync($"/api/auth/{server.Subdomain}/validate")).StatusCode);
 
         Assert.Equal(HttpStatusCode.NoContent, (await http.DeleteAsync($"{users}/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"{users}/{id}")).StatusCode);

@@ -155,8 +155,10 @@ public static class ServerHost
         builder.Configuration["ApiBaseUrl"] ??= $"https://localhost:{port}";
 
         // Configure signing key service with PelveRo.Core
+        // The provider that supplies its logger is disposed when RunAsync returns.
+        using var startupServices = builder.Services.BuildServiceProvider();
         var signingKeyService = new SigningKeyService(builder.Configuration,
-            builder.Services.BuildServiceProvider().GetRequiredService<Microsoft.Extensions.Logging.ILogger<SigningKeyService>>());
+            startupServices.GetRequiredService<Microsoft.Extensions.Logging.ILogger<SigningKeyService>>());
         // Anything that resolves ISigningKeyService gets this very instance, whose key is also the
         // IssuerSigningKey the bearer handler checks tokens against below.
         builder.Services.AddSingleton<Core.Services.Interfaces.ISigningKeyService>(signingKeyService);

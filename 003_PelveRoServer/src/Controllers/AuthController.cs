@@ -4,7 +4,7 @@
  * and password through the user service and returns a token from the token service along with
  * basic user and tenant details. ValidateSession reads a bearer token and asks the token service
  * whether it is valid and which user and tenant it names. It reloads both and rejects the token
- * unless its tenant's subdomain matches the route. Failures come back as 401 bodies carrying a
+ * unless both are active and its tenant's subdomain matches the route. Failures come back as 401 bodies carrying a
  * short error code and message.
  */
 using PelveRo.Core.Models;
@@ -163,11 +163,11 @@ public class AuthController : ControllerBase
             var user = await _userService.GetUserByIdAsync(userId.Value);
             var tenantEntity = await _tenantService.GetTenantByIdAsync(tenantId.Value);
 
-            // Reloading from the database catches a user or tenant removed after the token was
-            // issued.
-            if (user == null || tenantEntity == null)
+            // Reloading from the database catches a user or tenant removed or deactivated after
+            // the token was issued; login refuses inactive ones too.
+            if (user == null || tenantEntity == null || !user.IsActive || !tenantEntity.IsActive)
             {
-                return Unauthorized(new { error = "not_found", message = "User or tenant not found" });
+                return Unauthorized(new { error = "not_found", message = "User or tenant not found or not active" });
             }
 
             // Verify tenant matches the route tenant

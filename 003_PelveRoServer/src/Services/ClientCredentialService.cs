@@ -91,20 +91,23 @@ public class ClientCredentialService(IDbConnection context) : IClientCredentialS
         }
 
         // Any exception from Verify, such as a malformed stored hash, is swallowed and ends in
-        // null, the same as a wrong secret. Each success writes the row back to record LastUsedAt.
+        // null, the same as a wrong secret. Each success writes the row back to record LastUsedAt;
+        // a failure of that write is not taken for a wrong secret and reaches the caller.
+        var valid = false;
         try
         {
-            var valid = BCrypt.Net.BCrypt.Verify(clientSecret, credential.ClientSecretHash, hashType: HashType.SHA384);
-            if (valid)
-            {
-                credential.LastUsedAt = DateTime.UtcNow;
-                await _connection.UpdateAsync(credential);
-                return credential;
-            }
+            valid = BCrypt.Net.BCrypt.Verify(clientSecret, credential.ClientSecretHash, hashType: HashType.SHA384);
         }
         catch
         {
             // BCrypt verification failed
+        }
+
+        if (valid)
+        {
+            credential.LastUsedAt = DateTime.UtcNow;
+            await _connection.UpdateAsync(credential);
+            return credential;
         }
 
         return null;

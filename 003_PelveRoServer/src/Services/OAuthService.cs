@@ -173,9 +173,15 @@ public class OAuthService : IOAuthService
             throw new InvalidOperationException("Tenant not found or not active");
         }
 
+        // Marked used only while still unused, so of two exchanges of one code only one goes on.
         authCode.IsUsed = true;
         authCode.UserId = userId;
-        await _connection.UpdateAsync(authCode);
+        if (await _connection.ExecuteAsync(
+                "UPDATE \"AuthorizationCodes\" SET \"IsUsed\" = 1, \"UserId\" = @UserId WHERE \"Id\" = @Id AND \"IsUsed\" = 0",
+                new { authCode.UserId, authCode.Id }) == 0)
+        {
+            throw new InvalidOperationException("Invalid or expired authorization code");
+        }
 
         var accessToken = await _tokenService.GenerateAccessTokenAsync(user, tenant);
         var refreshToken = await _tokenService.GenerateRefreshTokenAsync();
@@ -231,21 +237,25 @@ public class OAuthService : IOAuthService
             throw new InvalidOperationException("Refresh token has expired");
         }
 
+        var client = await _connection.QueryFirstOrDefaultAsync<ClientCredential>(
+            "SELECT * FROM \"ClientCredentials\" WHERE \"ClientId\" = @ClientId AND \"TenantId\" = @TenantId AND \"IsActive\" = 1",
+            new { ClientId = clientId, TenantId = refreshTokenEntity.TenantId });
+
+        if (client == null)
+        {
+            throw new InvalidOperationException("Invalid client credentials");
+        }
+
         if (!string.IsNullOrEmpty(clientSecret))
         {
-            var client = await _connection.QueryFirstOrDefaultAsync<ClientCredential>(
-                "SELECT * FROM \"ClientCredentials\" WHERE \"ClientId\" = @ClientId AND \"TenantId\" = @TenantId AND \"IsActive\" = 1",
-                new { ClientId = clientId, TenantId = refreshTokenEntity.TenantId });
-
-            if (client == null)
-            {
-                throw new InvalidOperationException("Invalid client credentials");
-            }
-
             if (!VerifySecret(clientSecret, client.ClientSecretHash))
             {
                 throw new InvalidOperationException("Invalid client secret");
             }
+        }
+        else if (!string.IsNullOrEmpty(client.ClientSecretHash))
+        {
+            throw new InvalidOperationException("Invalid client credentials");
         }
 
         var user = await _userService.GetUserByIdAsync(refreshTokenEntity.UserId);

@@ -53,7 +53,8 @@ public class SigningKeyService : ISigningKeyService
     /// </summary>
     public JsonWebKeySet GetJsonWebKeySet()
     {
-        var jwk = JsonWebKeyConverter.ConvertFromRSASecurityKey(_signingKey);
+        // Converted from the public parameters alone, so the set carries no private key part.
+        var jwk = JsonWebKeyConverter.ConvertFromRSASecurityKey(new RsaSecurityKey(_signingKey.Rsa.ExportParameters(false)));
         jwk.Use = "sig";
         jwk.Alg = "RS256";
         jwk.Kid = _keyId;
