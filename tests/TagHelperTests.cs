@@ -75,6 +75,31 @@ public class TagHelperTests(ServerFixture server)
         Assert.Contains(">Team&#x27;s list</h2>", grid.Content.GetContent());
     }
 
+    private class IndexedRow
+    {
+        public string Month { get; set; } = "Mar";
+        public string this[string key] => key;
+    }
+
+    [Fact]
+    public async Task Rows_with_an_indexer_and_badge_values_with_an_apostrophe_reach_the_script()
+    {
+        var (chartContext, chart) = Element("lorvivio-chart");
+        await new ChartTagHelper { Items = new[] { new IndexedRow() } }.ProcessAsync(chartContext, chart);
+        Assert.Contains("rawData: [{\"month\":\"Mar\"}]", chart.Attributes["x-data"].Value.ToString());
+
+        var items = new Dictionary<object, object>();
+        var context = new TagHelperContext("lorvivio-data-grid", [], items, "id");
+        var grid = new TagHelperOutput("lorvivio-data-grid", [], async (_, _) =>
+        {
+            var (columnContext, column) = Element("lorvivio-data-grid-col", items);
+            await new LorvivioDataGridColumnTagHelper { Key = "status", Type = "badge", BadgeVariants = """{"Won't start":"warning"}""" }.ProcessAsync(columnContext, column);
+            return new DefaultTagHelperContent();
+        });
+        await new LorvivioDataGridTagHelper().ProcessAsync(context, grid);
+        Assert.Contains("badgeVariants: {'Won\\u0027t start': 'warning'}", grid.Attributes["x-data"].Value.ToString());
+    }
+
     [Fact]
     public async Task An_upload_error_replaces_its_help_text()
     {

@@ -194,9 +194,9 @@ public class ChartTagHelper : LorvivioTagHelperBase
                 {
                     // Serialize each item with camelCase property names
                     var dict = new Dictionary<string, object?>();
-                    // Each public property is read by reflection; fields are not copied into the
-                    // row.
-                    foreach (var prop in item.GetType().GetProperties())
+                    // Each public property is read by reflection; fields and indexers are not copied
+                    // into the row.
+                    foreach (var prop in item.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
                     {
                         // A property named MonthlyVisits becomes the key monthlyVisits, so xAxis,
                         // the series keys, labelKey and valueKey must use the camel-cased names.
@@ -258,7 +258,7 @@ public class ChartTagHelper : LorvivioTagHelperBase
         // error or a non-OK status it stores the message in error and empties rawData. After
         // $nextTick, ready is set and render runs; render does nothing while the chart is not
         // ready, still loading, failed or empty. A ResizeObserver re-renders 100 ms after the last
-        // resize, because each render reads clientWidth (400 when it is 0) and rebuilds the whole
+        // resize, because each render reads the content width (400 when it is 0) and rebuilds the whole
         // SVG. chartType is lowercased here, and any unknown type draws bars.
         var builder = new AlpineDataBuilder()
             .AddStringProperty("chartId", chartContext.ChartId)
@@ -345,7 +345,8 @@ public class ChartTagHelper : LorvivioTagHelperBase
             if (!this.ready || this.loading || this.error || !this.rawData.length) return;
             const el = this.$refs.chartArea;
             if (!el) return;
-            const w = el.clientWidth || 400;
+            const style = getComputedStyle(el);
+            const w = Math.max(0, el.clientWidth - parseFloat(style.paddingLeft) - parseFloat(style.paddingRight)) || 400;
             const h = this.chartHeight;
             switch(this.chartType) {
                 case 'bar': this.svgContent = this.renderBar(w, h); break;
@@ -784,7 +785,7 @@ public class ChartTagHelper : LorvivioTagHelperBase
         // The mousemove handler sets a tooltip only when the element under the pointer carries
         // data-tooltip-label, which the renderers put on bars, dots and slices. The fixed-position
         // box is placed 12 px right of and 8 px above the pointer's viewport position. Leaving the
-        // container clears it, and so does a mouseout from an element that lacks the attribute.
+        // container clears it, and so does a mouseout onto an element that lacks the attribute.
         // The label and value come from attributes written through escAttr, which returns '' for
         // any falsy input, so a category of 0 shows as blank. The loading, error and empty states
         // take Height as an inline height, so they fill the space the chart will use.
@@ -802,7 +803,7 @@ public class ChartTagHelper : LorvivioTagHelperBase
                      }};
                  }}""
                  @mouseleave=""tooltip = null""
-                 @mouseout=""if(!$event.target.dataset.tooltipLabel) tooltip = null"">
+                 @mouseout=""if(!$event.relatedTarget?.dataset?.tooltipLabel) tooltip = null"">
                 <!-- Loading -->
                 <template x-if=""loading"">
                     <div class=""flex items-center justify-center"" style=""height:{Height}px"">

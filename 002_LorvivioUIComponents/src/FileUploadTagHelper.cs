@@ -292,6 +292,8 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
         // off both auto-upload and the manual upload button.
         builder.Append($"uploadUrl: '{EscapeJavaScriptString(UploadUrl ?? "")}', ");
         builder.Append($"uploadMethod: '{EscapeJavaScriptString(UploadMethod)}', ");
+        // UploadHeaders is a JSON object whose entries are set on each upload request.
+        builder.Append($"uploadHeaders: JSON.parse('{EscapeJavaScriptString(UploadHeaders ?? "{}")}'), ");
         // fieldName is the FormData key; each file travels in its own request carrying only this
         // one field.
         builder.Append($"fieldName: '{EscapeJavaScriptString(inputName)}', ");
@@ -304,11 +306,14 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
         // request fails.
         builder.Append($"errorEvent: '{EscapeJavaScriptString(ErrorEvent ?? "")}', ");
         // The drag handlers call preventDefault, which the browser needs before it fires drop on
-        // the zone instead of opening the file. handleFileSelect clears the input after copying
-        // its files, so picking the same file again still fires change. formatFileSize
+        // the zone instead of opening the file. With an upload URL, handleFileSelect clears the
+        // input after copying its files, so picking the same file again still fires change;
+        // without one the input keeps them, as an ordinary form post sends the input's files. formatFileSize
         // special-cases 0 because log(0) is -Infinity; 1536 bytes gives i = 1 and "1.5 KB".
         // uploadFiles sends files one at a time, awaiting each request. A failure is caught per
         // file, so later files still go, and the failed file stays unuploaded for the next run.
+        // A run is not started while one is going; auto-upload then starts one for the files
+        // added meanwhile when it ends.
         builder.Append(@"
             handleDragOver(e) {
                 e.preventDefault();
@@ -327,7 +332,7 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
             handleFileSelect(e) {
                 const selectedFiles = Array.from(e.target.files);
                 this.addFiles(selectedFiles);
-                e.target.value = '';
+                if (this.uploadUrl) e.target.value = '';
             },
             addFiles(newFiles) {
                 this.errorMessage = '';
@@ -385,7 +390,7 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
                 return parseFloat((bytes / Math.pow(k, i)).toFixed(1)) + ' ' + sizes[i];
             },
             async uploadFiles() {
-                if (!this.uploadUrl || this.files.length === 0) return;
+                if (!this.uploadUrl || this.files.length === 0 || this.isUploading) return;
 
                 this.isUploading = true;
                 this.uploadProgress = 0;
@@ -434,6 +439,7 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
                             };
 
                             xhr.open(this.uploadMethod, this.uploadUrl);
+                            for (const [name, value] of Object.entries(this.uploadHeaders)) xhr.setRequestHeader(name, value);
                             xhr.send(formData);
                         });
                     } catch (err) {
@@ -443,6 +449,7 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
 
                 this.isUploading = false;
                 this.uploadProgress = 100;
+                if (this.autoUpload && this.files.some(f => !f.uploaded && !f.error)) this.uploadFiles();
             },
             triggerFileInput() {
                 this.$refs.fileInput.click();

@@ -74,7 +74,7 @@ public class HoverCardTagHelper : LorvivioTagHelperBase
                 {EscapeHtml(TriggerText)}
             </span>";
 
-        var hoverCardClasses = new List<string> { "absolute", "z-50", Width, "bg-white", "border", "border-slate-200", "rounded-xl", "shadow-xl", "overflow-hidden" };
+        var hoverCardClasses = new List<string> { "absolute", "z-50", Width, "bg-white", "border", "border-slate-200", "rounded-xl", "shadow-xl" };
         // The placement value holds several space-separated classes, so it is split to add each
         // one as its own entry.
         hoverCardClasses.AddRange(positionClasses.Split(' '));
@@ -96,7 +96,7 @@ public class HoverCardTagHelper : LorvivioTagHelperBase
                  x-cloak>
 
                 {(!string.IsNullOrEmpty(ImageUrl) ? $@"
-                <div class=""w-full h-32 overflow-hidden"">
+                <div class=""w-full h-32 overflow-hidden rounded-t-xl"">
                     <img src=""{EscapeHtmlAttribute(ImageUrl)}"" alt=""{EscapeHtmlAttribute(ImageAlt ?? "")}"" class=""w-full h-full object-cover"">
                 </div>
                 " : "")}

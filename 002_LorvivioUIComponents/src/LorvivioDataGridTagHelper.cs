@@ -601,8 +601,10 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		            startX: e.clientX,
 		            startWidth: this.columnWidths[columnKey] || 150
 		        };
-		        document.addEventListener('mousemove', this.handleResize.bind(this));
-		        document.addEventListener('mouseup', this.stopResize.bind(this));
+		        this._onResize = this.handleResize.bind(this);
+		        this._onResizeEnd = this.stopResize.bind(this);
+		        document.addEventListener('mousemove', this._onResize);
+		        document.addEventListener('mouseup', this._onResizeEnd);
 		    },
 
 		    handleResize(e) {
@@ -613,8 +615,8 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 
 		    stopResize() {
 		        this.resizing = null;
-		        document.removeEventListener('mousemove', this.handleResize);
-		        document.removeEventListener('mouseup', this.stopResize);
+		        document.removeEventListener('mousemove', this._onResize);
+		        document.removeEventListener('mouseup', this._onResizeEnd);
 		    },
 
 		    getColumnStyle(columnKey) {
@@ -764,7 +766,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 			{
 				// Each pair becomes 'key': 'value', so a map of Active to success and Left to
 				// error turns into 'Active': 'success', 'Left': 'error'.
-				var variantsJson = string.Join(", ", col.BadgeVariants.Select(kv => $"'{kv.Key}': '{kv.Value}'"));
+				var variantsJson = string.Join(", ", col.BadgeVariants.Select(kv => $"'{EscapeJavaScriptString(kv.Key)}': '{EscapeJavaScriptString(kv.Value)}'"));
 				// The triple braces in the interpolated string produce one literal brace on each
 				// side of the joined pairs.
 				parts.Add($"badgeVariants: {{{variantsJson}}}");
@@ -1200,7 +1202,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		                </button>
 
 		                <!-- Page Numbers -->
-		                <template x-for="p in pageRange" :key="p">
+		                <template x-for="(p, i) in pageRange" :key="p === '...' ? 'gap-' + i : p">
 		                    <button
 		                        @click="goToPage(p)"
 		                        :disabled="p === '...'"
