@@ -2,6 +2,7 @@
  * The tag helpers as the example app renders them, then the rules they rest on, run directly.
  */
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Lorvivio.UI.Components;
 using Microsoft.AspNetCore.Razor.TagHelpers;
 
@@ -98,6 +99,67 @@ public class TagHelperTests(ServerFixture server)
         });
         await new LorvivioDataGridTagHelper().ProcessAsync(context, grid);
         Assert.Contains("badgeVariants: {'Won\\u0027t start': 'warning'}", grid.Attributes["x-data"].Value.ToString());
+    }
+
+    /// <summary>
+    /// Runs a component's generated Alpine object (as c) and then the script in Node; answers what it printed.
+    /// </summary>
+    private static string Node(string component, string script)
+    {
+        using var node = Process.Start(new ProcessStartInfo("node") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        node.StandardInput.Write($"const c = ({component});\n{script}");
+        node.StandardInput.Close();
+        var printed = node.StandardOutput.ReadToEnd() + node.StandardError.ReadToEnd();
+        node.WaitForExit();
+        return printed.Trim();
+    }
+
+    [Fact]
+    public async Task The_generated_scripts_keep_picked_files_send_headers_size_the_chart_and_key_each_page_button()
+    {
+        async Task<string> Upload(FileUploadTagHelper upload)
+        {
+            var (context, output) = Element("lorvivio-file-upload");
+            await upload.ProcessAsync(context, output);
+            return Regex.Match(output.Content.GetContent(), "x-data=\"([^\"]+)\"").Groups[1].Value;
+        }
+        // Without an upload URL the form posts the input's files, so a pick leaves them there.
+        Assert.Equal("1 a.txt", Node(await Upload(new FileUploadTagHelper { Name = "Files" }), """
+            const input = { files: [{ name: 'a.txt', size: 1, type: 'text/plain' }], value: 'a.txt' };
+            c.handleFileSelect({ target: input });
+            console.log(c.files.length, input.value);
+            """));
+        Assert.Equal("{\"X-Token\":\"t1\"}", Node(await Upload(new FileUploadTagHelper { UploadUrl = "/upload", UploadHeaders = """{"X-Token":"t1"}""" }), """
+            const headers = {};
+            globalThis.FormData = class { append() {} };
+            globalThis.XMLHttpRequest = class {
+                upload = { addEventListener() {} };
+                open() {} setRequestHeader(name, value) { headers[name] = value; } send() { this.status = 200; this.onload(); }
+            };
+            c.files = [{ file: {}, uploaded: false }];
+            c.uploadFiles().then(() => console.log(JSON.stringify(headers)));
+            """));
+
+        // The chart area has 24 px of padding on each side, which the drawing leaves out.
+        var (chartContext, chart) = Element("lorvivio-chart");
+        await new ChartTagHelper { Type = "pie", LabelKey = "month", ValueKey = "visits", Data = """[{"month":"Jan","visits":3}]""" }.ProcessAsync(chartContext, chart);
+        Assert.Equal("400", Node(chart.Attributes["x-data"].Value.ToString()!, """
+            globalThis.getComputedStyle = () => ({ paddingLeft: '24px', paddingRight: '24px' });
+            c.ready = true;
+            c.$refs = { chartArea: { clientWidth: 448 } };
+            c.render();
+            console.log(c.svgContent.match(/width="(\d+)"/)[1]);
+            """));
+
+        // Twenty pages with the fifth shown put a gap marker on each side of it.
+        var (gridContext, grid) = Element("lorvivio-data-grid");
+        await new LorvivioDataGridTagHelper().ProcessAsync(gridContext, grid);
+        var loop = Regex.Match(grid.Content.GetContent(), "x-for=\"(?:\\((\\w+), (\\w+)\\)|(\\w+)) in pageRange\" :key=\"([^\"]+)\"");
+        Assert.Equal("9 9", Node(grid.Attributes["x-data"].Value.ToString()!, $$"""
+            c.total = 200; c.pageSize = 10; c.page = 5;
+            const keys = c.pageRange.map(({{loop.Groups[1].Value + loop.Groups[3].Value}}, {{(loop.Groups[2].Success ? loop.Groups[2].Value : "_")}}) => ({{loop.Groups[4].Value}}));
+            console.log(keys.length, new Set(keys).size);
+            """));
     }
 
     [Fact]
