@@ -194,8 +194,8 @@ public class ChartTagHelper : LorvivioTagHelperBase
                 {
                     // Serialize each item with camelCase property names
                     var dict = new Dictionary<string, object?>();
-                    // Each public property is read by reflection; fields and indexers are not copied
-                    // into the row.
+                    // Each public property is read by reflection; fields and indexers are not
+                    // copied into the row.
                     foreach (var prop in item.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
                     {
                         // A property named MonthlyVisits becomes the key monthlyVisits, so xAxis,
@@ -258,8 +258,8 @@ public class ChartTagHelper : LorvivioTagHelperBase
         // error or a non-OK status it stores the message in error and empties rawData. After
         // $nextTick, ready is set and render runs; render does nothing while the chart is not
         // ready, still loading, failed or empty. A ResizeObserver re-renders 100 ms after the last
-        // resize, because each render reads the content width (400 when it is 0) and rebuilds the whole
-        // SVG. chartType is lowercased here, and any unknown type draws bars.
+        // resize, because each render reads the content width (400 when it is 0) and rebuilds the
+        // whole SVG. chartType is lowercased here, and any unknown type draws bars.
         var builder = new AlpineDataBuilder()
             .AddStringProperty("chartId", chartContext.ChartId)
             .AddStringProperty("chartType", Type.ToLower())

@@ -308,8 +308,8 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
         // The drag handlers call preventDefault, which the browser needs before it fires drop on
         // the zone instead of opening the file. With an upload URL, handleFileSelect clears the
         // input after copying its files, so picking the same file again still fires change;
-        // without one the input keeps them, as an ordinary form post sends the input's files. formatFileSize
-        // special-cases 0 because log(0) is -Infinity; 1536 bytes gives i = 1 and "1.5 KB".
+        // without one the input keeps them, as an ordinary form post sends the input's files.
+        // formatFileSize special-cases 0 because log(0) is -Infinity; 1536 bytes gives i = 1 and "1.5 KB".
         // uploadFiles sends files one at a time, awaiting each request. A failure is caught per
         // file, so later files still go, and the failed file stays unuploaded for the next run.
         // A run is not started while one is going; auto-upload then starts one for the files

@@ -1,9 +1,9 @@
 /*
  * Static helpers over Spectre.Console that draw tables, key/value grids, panels, rules and
  * coloured status lines, and wrap text, secret, confirm and selection prompts plus a spinner
- * around work. Only the four status-line helpers and DisplayJson escape their text. Headers, keys, values, titles,
- * prompts and panel content are inserted as Spectre markup, so callers must escape any text that
- * may contain square brackets. The methods keep no state and write straight to the console.
+ * around work. Only the four status-line helpers and DisplayJson escape their text. Headers, keys,
+ * values, titles, prompts and panel content are inserted as Spectre markup, so callers must escape
+ * any text that may contain square brackets. The methods keep no state and write straight to the console.
  */
 using Spectre.Console;
 using System.Text.Json;

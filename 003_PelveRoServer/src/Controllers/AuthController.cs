@@ -4,8 +4,8 @@
  * and password through the user service and returns a token from the token service along with
  * basic user and tenant details. ValidateSession reads a bearer token and asks the token service
  * whether it is valid and which user and tenant it names. It reloads both and rejects the token
- * unless both are active and its tenant's subdomain matches the route. Failures come back as 401 bodies carrying a
- * short error code and message.
+ * unless both are active and its tenant's subdomain matches the route. Failures come back as 401
+ * bodies carrying a short error code and message.
  */
 using PelveRo.Core.Models;
 using PelveRo.Core.Services.Interfaces;
