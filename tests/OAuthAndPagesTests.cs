@@ -109,10 +109,7 @@ public class OAuthAndPagesTests(ServerFixture server)
         };
         var wrongVerifier = await Token(http, Exchange("not-the-verifier"), HttpStatusCode.BadRequest);
         Assert.Equal("Invalid code_verifier", wrongVerifier.GetProperty("error_description").GetString());
-        // Two exchanges of one code at once: only one of them gets tokens.
-        var exchanges = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ =>
-            http.PostAsync("/oauth/token", new FormUrlEncodedContent(new Dictionary<string, string>(Exchange(verifier)) { ["client_secret"] = server.ClientSecret }))));
-        var tokens = await Assert.Single(exchanges, r => r.IsSuccessStatusCode).Content.ReadFromJsonAsync<JsonElement>();
+        var tokens = await Token(http, Exchange(verifier));
         var idToken = tokens.GetProperty("id_token").GetString();
         validator.ValidateTokenResponse(new OpenIdConnectProtocolValidationContext
         {

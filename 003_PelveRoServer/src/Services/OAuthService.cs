@@ -173,15 +173,9 @@ public class OAuthService : IOAuthService
             throw new InvalidOperationException("Tenant not found or not active");
         }
 
-        // Marked used only while still unused, so of two exchanges of one code only one goes on.
         authCode.IsUsed = true;
         authCode.UserId = userId;
-        if (await _connection.ExecuteAsync(
-                "UPDATE \"AuthorizationCodes\" SET \"IsUsed\" = 1, \"UserId\" = @UserId WHERE \"Id\" = @Id AND \"IsUsed\" = 0",
-                new { authCode.UserId, authCode.Id }) == 0)
-        {
-            throw new InvalidOperationException("Invalid or expired authorization code");
-        }
+        await _connection.UpdateAsync(authCode);
 
         var accessToken = await _tokenService.GenerateAccessTokenAsync(user, tenant);
         var refreshToken = await _tokenService.GenerateRefreshTokenAsync();
