@@ -416,6 +416,7 @@ public class FileUploadTagHelper : LorvivioFormTagHelperBase
                             xhr.onload = () => {
                                 if (xhr.status >= 200 && xhr.status < 300) {
                                     fileObj.uploaded = true;
+                                    fileObj.error = null;
                                     fileObj.progress = 100;
                                     completed++;
                                     if (this.successEvent) {

@@ -324,8 +324,9 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		// sort name desc and search " ann " give
 		// ?page=2&pageSize=25&sortColumn=name&sortDirection=desc&search=ann. A non-OK status
 		// throws; the catch keeps the message in error and empties data and total, and finally
-		// clears loading. A successful load empties selectedRows and resets focus, so neither
-		// carries over to other rows.
+		// clears loading. A response or failure that comes after a newer fetch has started is
+		// dropped, and only the newest fetch clears loading. A successful load empties
+		// selectedRows and resets focus, so neither carries over to other rows.
 		return $$"""
 		{
 		    // Configuration
@@ -358,6 +359,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		    sortDirection: '{{DefaultSortDirection}}',
 		    search: '',
 		    searchTimeout: null,
+		    requestCount: 0,
 
 		    // UI State
 		    loading: false,
@@ -428,6 +430,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		    },
 
 		    async fetchData() {
+		        const requestId = ++this.requestCount;
 		        this.loading = true;
 		        this.error = null;
 
@@ -463,6 +466,7 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		            }
 
 		            const result = await response.json();
+		            if (requestId !== this.requestCount) return;
 
 		            // Extract data and total from response
 		            if (Array.isArray(result)) {
@@ -480,12 +484,13 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		            this.focusedRowIndex = -1;
 
 		        } catch (err) {
+		            if (requestId !== this.requestCount) return;
 		            console.error('LorvivioTable fetch error:', err);
 		            this.error = err.message;
 		            this.data = [];
 		            this.total = 0;
 		        } finally {
-		            this.loading = false;
+		            if (requestId === this.requestCount) this.loading = false;
 		        }
 		    },
 
@@ -820,10 +825,11 @@ public class LorvivioDataGridTagHelper : LorvivioTagHelperBase
 		        <!-- Table Head -->
 		        <thead class="bg-slate-50 sticky top-0 z-10">
 		            <tr>
-		                {{(EnableSelection ? """
+		                {{(EnableSelection ? $"""
 		                <th scope="col" class="w-12 px-4 py-3">
 		                    <input
 		                        type="checkbox"
+		                        {(EnableMultiSelect ? "" : "disabled")}
 		                        :checked="allSelected"
 		                        :indeterminate="someSelected"
 		                        @change="toggleSelectAll()"
