@@ -129,12 +129,11 @@ public static class ServerHost
         }
         else
         {
-            var rawPath = SqliteSchemaInitializer.GetDatabasePath(connectionString);
-            dbPath = Path.GetFullPath(rawPath);
+            dbPath = Path.GetFullPath(SqliteSchemaInitializer.GetDatabasePath(connectionString));
         }
 
         // Build connection string with absolute path
-        var connectionString2 = $"Data Source={dbPath}";
+        var absoluteConnectionString = $"Data Source={dbPath}";
 
         // Ensure the data directory exists
         SqliteSchemaInitializer.EnsureDirectoryExists(dbPath);
@@ -143,7 +142,7 @@ public static class ServerHost
         // that request. The rebuilt string holds only the absolute Data Source, so any other
         // keywords in the configured connection string are dropped.
         builder.Services.AddScoped<System.Data.IDbConnection>(_ =>
-            new Microsoft.Data.Sqlite.SqliteConnection(connectionString2));
+            new Microsoft.Data.Sqlite.SqliteConnection(absoluteConnectionString));
 
         var jwtConfig = builder.Configuration.GetSection("Jwt");
         var jwtIssuer = jwtConfig["Issuer"] ?? $"https://localhost:{port}";
@@ -329,7 +328,7 @@ public static class ServerHost
             // The initializer uses the same absolute connection string as request connections, so
             // the schema lands in the file that requests use. A failure is only printed and does
             // not stop startup.
-            var schemaInitializer = new SqliteSchemaInitializer(connectionString2, logger);
+            var schemaInitializer = new SqliteSchemaInitializer(absoluteConnectionString, logger);
             await schemaInitializer.InitializeAsync();
         }
         catch (Exception ex)

@@ -166,8 +166,7 @@ public class DashboardController : ControllerBase
             // Each query returns up to limit rows, so the merged list holds up to twice that. With
             // limit 10, 10 users and 4 apps, the 14 items are sorted newest first and the top 10
             // kept.
-            var sorted = activities.OrderByDescending(a => a.Timestamp).Take(limit).ToList();
-            return Ok(sorted);
+            return Ok(activities.OrderByDescending(a => a.Timestamp).Take(limit).ToList());
         }
         catch (Exception ex)
         {

@@ -19,9 +19,9 @@ namespace PelveRo.Server.Services;
 /// <summary>
 /// Client credentials management service.
 /// </summary>
-public class ClientCredentialService(IDbConnection context) : IClientCredentialService
+public class ClientCredentialService(IDbConnection connection) : IClientCredentialService
 {
-    private readonly IDbConnection _connection = context;
+    private readonly IDbConnection _connection = connection;
 
     /// <summary>
     /// The tenant must exist and be active before anything is generated. Because only the hash is

@@ -19,9 +19,9 @@ public class OAuthService : IOAuthService
     private readonly IUserService _userService;
     private readonly ITenantService _tenantService;
 
-    public OAuthService(IDbConnection context, ITokenService tokenService, IUserService userService, ITenantService tenantService)
+    public OAuthService(IDbConnection connection, ITokenService tokenService, IUserService userService, ITenantService tenantService)
     {
-        _connection = context;
+        _connection = connection;
         _tokenService = tokenService;
         _userService = userService;
         _tenantService = tenantService;

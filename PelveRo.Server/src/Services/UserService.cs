@@ -28,9 +28,9 @@ public class UserService : IUserService
     /// </summary>
     private readonly IDbConnection _connection;
 
-    public UserService(IDbConnection context)
+    public UserService(IDbConnection connection)
     {
-        _connection = context;
+        _connection = connection;
     }
 
     public async Task<User> CreateUserAsync(Guid tenantId, string email, string password, string? firstName = null, string? lastName = null)
