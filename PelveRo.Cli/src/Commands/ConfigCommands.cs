@@ -14,13 +14,13 @@ public static class ConfigCommands
 
         // Show configuration
         var showCommand = new Command("show", "Show current configuration");
-        showCommand.SetHandler(() => ShowConfigurationAsync(configService));
+        showCommand.SetHandler(() => ShowConfiguration(configService));
 
         // Set API URL
         var setApiCommand = new Command("set-api", "Set API base URL");
         var urlArgument = new Argument<string>("url", "API base URL");
         setApiCommand.AddArgument(urlArgument);
-        setApiCommand.SetHandler((string url) => SetApiUrlAsync(configService, url), urlArgument);
+        setApiCommand.SetHandler((string url) => SetApiUrl(configService, url), urlArgument);
 
         // Configure authentication
         var authCommand = new Command("auth", "Store credentials for API access");
@@ -29,12 +29,12 @@ public static class ConfigCommands
         authCommand.AddArgument(clientIdArg);
         authCommand.AddArgument(clientSecretArg);
         authCommand.SetHandler(
-            (string clientId, string clientSecret) => SetAuthenticationAsync(configService, clientId, clientSecret),
+            (string clientId, string clientSecret) => SetAuthentication(configService, clientId, clientSecret),
             clientIdArg, clientSecretArg);
 
         // Clear authentication
         var clearAuthCommand = new Command("clear-auth", "Clear stored credentials");
-        clearAuthCommand.SetHandler(() => ClearAuthenticationAsync(configService));
+        clearAuthCommand.SetHandler(() => ClearAuthentication(configService));
 
         configCommand.AddCommand(showCommand);
         configCommand.AddCommand(setApiCommand);
@@ -44,7 +44,7 @@ public static class ConfigCommands
         return configCommand;
     }
 
-    private static void ShowConfigurationAsync(ConfigurationService configService)
+    private static void ShowConfiguration(ConfigurationService configService)
     {
         ConsoleUI.DisplayRule("Configuration");
         ConsoleUI.WriteBlankLine();
@@ -82,7 +82,7 @@ public static class ConfigCommands
         }
     }
 
-    private static void SetApiUrlAsync(ConfigurationService configService, string url)
+    private static void SetApiUrl(ConfigurationService configService, string url)
     {
         ConsoleUI.DisplayRule("Set API URL");
         ConsoleUI.WriteBlankLine();
@@ -107,7 +107,7 @@ public static class ConfigCommands
         }
     }
 
-    private static void SetAuthenticationAsync(ConfigurationService configService, string clientId, string clientSecret)
+    private static void SetAuthentication(ConfigurationService configService, string clientId, string clientSecret)
     {
         ConsoleUI.DisplayRule("Configure Authentication");
         ConsoleUI.WriteBlankLine();
@@ -135,7 +135,7 @@ public static class ConfigCommands
         }
     }
 
-    private static void ClearAuthenticationAsync(ConfigurationService configService)
+    private static void ClearAuthentication(ConfigurationService configService)
     {
         ConsoleUI.DisplayRule("Clear Authentication");
         ConsoleUI.WriteBlankLine();

@@ -154,24 +154,17 @@ public static class DashboardCommands
 
     private static void OpenBrowser(string url)
     {
-        try
+        if (OperatingSystem.IsWindows())
         {
-            if (OperatingSystem.IsWindows())
-            {
-                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
-            }
-            else if (OperatingSystem.IsLinux())
-            {
-                Process.Start("xdg-open", new[] { url });
-            }
-            else if (OperatingSystem.IsMacOS())
-            {
-                Process.Start("open", new[] { url });
-            }
+            Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
-        catch
+        else if (OperatingSystem.IsLinux())
         {
-            throw;
+            Process.Start("xdg-open", new[] { url });
+        }
+        else if (OperatingSystem.IsMacOS())
+        {
+            Process.Start("open", new[] { url });
         }
     }
 }

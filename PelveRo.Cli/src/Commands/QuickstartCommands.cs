@@ -277,9 +277,8 @@ public static class QuickstartCommands
         {
             // Database needs initialization - create the tables directly
             ConsoleUI.DisplayInfo("Initializing database...");
-            var schema = GetMinimalSchema();
             await using var schemaCmd = connection.CreateCommand();
-            schemaCmd.CommandText = schema;
+            schemaCmd.CommandText = GetMinimalSchema();
             // Microsoft.Data.Sqlite runs the multi-statement script one statement at a time in
             // this single call, and IF NOT EXISTS lets it pass over tables and indexes that
             // already exist.
